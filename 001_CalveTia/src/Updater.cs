@@ -207,7 +207,7 @@ public static class Paths {
   finally { if (File.Exists(temp)) File.Delete(temp); }
  }
  public static void DeleteWorkDirectory(string root, string path) {
-  string full = Path.GetFullPath(path); if (!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("Geçersiz temizlik yolu.");
+  string full = Path.GetFullPath(path); if (!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Geçersiz temizlik yolu.");
   // Each entry is link-checked before recursing, so deletion never follows a junction out of the
   // tree.
   CheckLinks(full); if (!Directory.Exists(full)) return; foreach (string item in Directory.EnumerateFileSystemEntries(full)) { CheckLinks(item); if (Directory.Exists(item)) DeleteWorkDirectory(root, item); else File.Delete(item); } Directory.Delete(full);
