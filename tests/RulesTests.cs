@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -32,36 +33,26 @@ namespace CalveTia.Tests
             Assert.Equal(Local("lib/UserDict.pyc"), Paths.Safe(Game, "lib/USERDICT.PYC"));
         }
 
-        static string Refusal(Dictionary<string, byte[]> files, bool patchOnly = false)
+        static string Refusal(Action<Dictionary<string, byte[]>> change, bool patchOnly = false)
         {
+            var files = Files("v1");
+            change(files);
             return Assert.Throws<InvalidDataException>(() => Catalog.Read(SignedCatalog("1.0.0.1", files, null, patchOnly), Key)).Message;
         }
 
         [Fact]
         public void CatalogRefusesAmbiguousOrIncompleteLists()
         {
-            var files = Files("v1");
-            files["PACK/ROOT.EPK"] = new byte[1];
-            Assert.Equal("Tekrarlanan güncelleme dosyası.", Refusal(files));
+            Assert.Equal("Tekrarlanan güncelleme dosyası.", Refusal(files => files["PACK/ROOT.EPK"] = new byte[1]));
+            Assert.Equal("Dosya/klasör çakışması.", Refusal(files => files["pack/index/extra.epk"] = new byte[1]));
+            Assert.Equal("Gerekli oyun dosyaları listede yok.", Refusal(files => files.Remove("pack/index")));
+            Assert.Equal("Güncellemenin oyun giriş dosyası eksik veya belirsiz.", Refusal(files => files["metin2client.bin"] = new byte[1]));
 
-            files = Files("v1");
-            files["pack/index/extra.epk"] = new byte[1];
-            Assert.Equal("Dosya/klasör çakışması.", Refusal(files));
-
-            files = Files("v1");
-            files.Remove("pack/index");
-            Assert.Equal("Gerekli oyun dosyaları listede yok.", Refusal(files));
-
-            files = Files("v1");
-            files["metin2client.bin"] = new byte[1];
-            Assert.Equal("Güncellemenin oyun giriş dosyası eksik veya belirsiz.", Refusal(files));
-
-            files = Files("v1");
-            files.Remove("pack/root.eix");
-            files.Remove("pack/root.epk");
-            Assert.Equal(6, Catalog.Read(SignedCatalog("1.0.0.1", files, null, true), Key).Files.Count);
-            files["pack/map.eix"] = new byte[1];
-            Assert.Equal("Seçili packin EIX/EPK çifti eksik.", Refusal(files, true));
+            var patch = Files("v1");
+            patch.Remove("pack/root.eix");
+            patch.Remove("pack/root.epk");
+            Assert.Equal(6, Catalog.Read(SignedCatalog("1.0.0.1", patch, null, true), Key).Files.Count);
+            Assert.Equal("Seçili packin EIX/EPK çifti eksik.", Refusal(files => { files.Remove("pack/root.epk"); }, true));
         }
     }
 }
