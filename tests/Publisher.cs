@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using CalveTia.Stubs;
 
 namespace CalveTia.Tests
@@ -98,15 +100,15 @@ namespace CalveTia.Tests
             return catalog;
         }
 
-        public Engine Engine() { return new Engine(Game, Key, Http) { RetryDelay = TimeSpan.Zero }; }
+        public Engine Engine() { return new Engine(Game, Key, Http); }
 
         public string Local(string name) { return Path.Combine(Game, name); }
 
         /// <summary>What Launcher.Check does with the engine: fetch the list, then update unless the local release serves.</summary>
-        public async System.Threading.Tasks.Task<Catalog> Check(Engine engine, bool fullCheck = false)
+        public async Task<Catalog> Check(Engine engine, bool fullCheck = false)
         {
-            Catalog catalog = await engine.Fetch(Url, System.Threading.CancellationToken.None, fullCheck);
-            if (!engine.UsingLocalRelease) await engine.Update(Url, catalog, System.Threading.CancellationToken.None, fullCheck);
+            Catalog catalog = await engine.Fetch(Url, CancellationToken.None, fullCheck);
+            if (!engine.UsingLocalRelease) await engine.Update(Url, catalog, CancellationToken.None, fullCheck);
             return catalog;
         }
     }
