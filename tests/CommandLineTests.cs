@@ -27,9 +27,8 @@ namespace CalveTia.Tests
         [Fact]
         public void PublicKeyHashIsTheHashOfTheDevelopmentKeyBlob()
         {
-            var key = new RSACryptoServiceProvider();
-            key.FromXmlString(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "development-key.xml")));
-            RSAParameters pub = key.ExportParameters(false);
+            RSAParameters pub;
+            using (var key = PrivateKey()) pub = key.ExportParameters(false);
             byte[] blob = Encoding.ASCII.GetBytes("RSA1").Concat(new uint[] { 3072, 3, 384, 0, 0 }.SelectMany(BitConverter.GetBytes)).Concat(pub.Exponent).Concat(pub.Modulus).ToArray();
             Assert.Equal(Paths.Hash(blob), Paths.Hash(TrustedKey.Blob()));
         }

@@ -34,13 +34,17 @@ namespace CalveTia.Tests
 
         public void Dispose() { Http.Dispose(); Directory.Delete(Root, true); }
 
+        /// <summary>The development key's private half, from test data.</summary>
+        public static RSACryptoServiceProvider PrivateKey()
+        {
+            var rsa = new RSACryptoServiceProvider { PersistKeyInCsp = false };
+            rsa.FromXmlString(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "development-key.xml")));
+            return rsa;
+        }
+
         public static byte[] Sign(byte[] data)
         {
-            using (var rsa = new RSACryptoServiceProvider { PersistKeyInCsp = false })
-            {
-                rsa.FromXmlString(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "development-key.xml")));
-                return rsa.SignData(data, CryptoConfig.MapNameToOID("SHA256"));
-            }
+            using (var rsa = PrivateKey()) return rsa.SignData(data, CryptoConfig.MapNameToOID("SHA256"));
         }
 
         /// <summary>Magic, text length, text, signature of the text.</summary>
@@ -50,14 +54,13 @@ namespace CalveTia.Tests
             return Encoding.ASCII.GetBytes(magic).Concat(BitConverter.GetBytes(body.Length)).Concat(body).Concat(Sign(body)).ToArray();
         }
 
-        public static string Hash(byte[] data) { return Paths.Hash(data); }
         static string B64(string text) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(text)); }
 
         public static byte[] SignedCatalog(string version, IDictionary<string, byte[]> files, string notes = null, bool patchOnly = false)
         {
             var text = new StringBuilder(patchOnly ? "DX9-PATCH-2\n" : "DX9-PATCH-1\n").Append("version ").Append(version).Append('\n');
             if (notes != null) text.Append("notes ").Append(B64(notes)).Append('\n');
-            foreach (var file in files) text.Append(Hash(file.Value)).Append(' ').Append(file.Value.Length).Append(' ').Append(B64(file.Key)).Append('\n');
+            foreach (var file in files) text.Append(Paths.Hash(file.Value)).Append(' ').Append(file.Value.Length).Append(' ').Append(B64(file.Key)).Append('\n');
             return Envelope("DX9UPD1\n", text.ToString());
         }
 
@@ -85,7 +88,7 @@ namespace CalveTia.Tests
                 ["pack/root.eix"] = Encoding.ASCII.GetBytes("eix " + tag),
                 ["pack/root.epk"] = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7 + tag.Length)).ToArray(),
             };
-            string manifest = "DX9-PACK-MANIFEST-1\nrelease 1\n" + string.Concat(files.Where(f => f.Key.StartsWith("pack/")).Select(f => Hash(f.Value) + " " + f.Value.Length + " " + f.Key + "\n"));
+            string manifest = "DX9-PACK-MANIFEST-1\nrelease 1\n" + string.Concat(files.Where(f => f.Key.StartsWith("pack/")).Select(f => Paths.Hash(f.Value) + " " + f.Value.Length + " " + f.Key + "\n"));
             files["pack/manifest.txt"] = Encoding.ASCII.GetBytes(manifest);
             files["pack/manifest.sig"] = manifestSignature ?? Sign(files["pack/manifest.txt"]);
             return files;
@@ -94,7 +97,7 @@ namespace CalveTia.Tests
         /// <summary>Uploads the files as chunks and the signed list as latest.dx9.</summary>
         public byte[] Publish(string version, IDictionary<string, byte[]> files, string notes = null)
         {
-            foreach (var file in files.Values) Server.Put(Url.Host, "chunks/" + Hash(file) + ".bin", file);
+            foreach (var file in files.Values) Server.Put(Url.Host, "chunks/" + Paths.Hash(file) + ".bin", file);
             byte[] catalog = SignedCatalog(version, files, notes);
             Server.Put(Url.Host, "latest.dx9", catalog);
             return catalog;

@@ -10,7 +10,7 @@ namespace CalveTia.Tests
     {
         static byte[] List(string version, byte[] launcher)
         {
-            return Envelope("DX9LCH1\n", "ALVOBEX-LAUNCHER-1\nversion " + version + "\n" + Hash(launcher) + " " + launcher.Length + "\n");
+            return Envelope("DX9LCH1\n", "ALVOBEX-LAUNCHER-1\nversion " + version + "\n" + Paths.Hash(launcher) + " " + launcher.Length + "\n");
         }
 
         static LauncherRelease Release(string version, byte[] launcher) { return LauncherRelease.Read(List(version, launcher), Key); }

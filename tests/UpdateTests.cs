@@ -56,12 +56,12 @@ namespace CalveTia.Tests
             var files = Files("v1");
             Publish("1.0.0.1", files);
             byte[] pack = files["pack/root.epk"];
-            string part = Local(".dx9update/downloads/" + Hash(pack) + ".part");
+            string part = Local(".dx9update/downloads/" + Paths.Hash(pack) + ".part");
             Directory.CreateDirectory(Path.GetDirectoryName(part));
             File.WriteAllBytes(part, pack.Take(120000).ToArray());
 
             await Check(Engine());
-            Assert.Contains("localhost/chunks/" + Hash(pack) + ".bin from 120000", Server.Requests);
+            Assert.Contains("localhost/chunks/" + Paths.Hash(pack) + ".bin from 120000", Server.Requests);
             Assert.Equal(pack, File.ReadAllBytes(Local("pack/root.epk")));
         }
 
