@@ -23,12 +23,11 @@ namespace CalveTia.Stubs
 
         public FolderServer(string root) { Root = root; }
 
-        public string Put(string host, string path, byte[] data)
+        public void Put(string host, string path, byte[] data)
         {
             string file = Path.Combine(Root, host, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, data);
-            return file;
         }
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
@@ -38,8 +37,7 @@ namespace CalveTia.Stubs
             lock (Requests) Requests.Add(uri.Host + uri.AbsolutePath + (range?.From != null ? " from " + range.From : ""));
             var response = new HttpResponseMessage(HttpStatusCode.NotFound) { RequestMessage = request };
             string file = Path.Combine(Root, uri.Host, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
-            if (request.Method != HttpMethod.Get) response.StatusCode = HttpStatusCode.MethodNotAllowed;
-            else if (File.Exists(file))
+            if (File.Exists(file))
             {
                 byte[] data = File.ReadAllBytes(file);
                 long from = range?.From ?? 0, to = Math.Min(range?.To ?? data.Length - 1, data.Length - 1);

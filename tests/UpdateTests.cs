@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -9,7 +10,7 @@ namespace CalveTia.Tests
 {
     public class UpdateTests : Publisher
     {
-        void AssertInstalled(System.Collections.Generic.IDictionary<string, byte[]> files, byte[] catalog)
+        void AssertInstalled(IDictionary<string, byte[]> files, byte[] catalog)
         {
             foreach (var file in files) Assert.Equal(file.Value, File.ReadAllBytes(Local(file.Key)));
             Assert.Equal(catalog, File.ReadAllBytes(Local("client.release")));
@@ -22,7 +23,7 @@ namespace CalveTia.Tests
         {
             var files = Files("v1");
             byte[] published = Publish("1.0.0.1", files, "Yeni sürüm\nnotları");
-            var phases = new System.Collections.Generic.List<string>();
+            var phases = new List<string>();
             Engine engine = Engine();
             engine.Phase = phases.Add;
             Catalog catalog = await Check(engine);
