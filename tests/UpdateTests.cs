@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -35,6 +36,11 @@ namespace CalveTia.Tests
             int requests = Server.Requests.Count;
             await Check(Engine());
             Assert.Equal(new[] { "localhost/latest.dx9" }, Server.Requests.Skip(requests));
+
+            // A damaged cache record whose name is not a valid path is discarded, not fatal.
+            File.AppendAllText(Local(".dx9update/verified-files.txt"), new string('0', 64) + " 1 1 1 " + Convert.ToBase64String(Encoding.UTF8.GetBytes("../x")) + "\n");
+            await Check(Engine());
+            AssertInstalled(files, published);
         }
 
         [Fact]

@@ -238,7 +238,7 @@ internal sealed class FileVerificationCache {
     Paths.ValidateName(name); if (records.ContainsKey(name)) throw new FormatException();
     records.Add(name, new Stamp { Hash = parts[0], Size = size, Written = written, Created = created });
    }
-  } catch (Exception ex) when (ex is IOException || ex is FormatException || ex is UnauthorizedAccessException) { records.Clear(); }
+  } catch (Exception ex) when (ex is IOException || ex is FormatException || ex is InvalidDataException || ex is UnauthorizedAccessException) { records.Clear(); }
  }
  private static Stamp Snapshot(string path, Entry entry) {
   FileInfo info = new FileInfo(path); if (!info.Exists) return null;
