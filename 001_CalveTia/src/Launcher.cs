@@ -187,7 +187,7 @@ async Task ConfigureGame(){
   // buttons remain disabled until the tool exits.
   await Task.Run(()=>process.WaitForExit());
  }catch(Exception ex){RecordError(ex);detail.Text="Oyun ayarları açılamadı: "+ex.Message;}
- finally{running=false;update.IsEnabled=repair.IsEnabled=architecture.IsEnabled=true;play.IsEnabled=filesReady;if(closing)Close();}
+ finally{running=false;update.IsEnabled=repair.IsEnabled=engine!=null;architecture.IsEnabled=true;play.IsEnabled=filesReady;if(closing)Close();}
 }
  void AddLink(Canvas canvas,string key,string caption,double x,double y,double width,double height){Button b=new(){IsEnabled=false};Skin.NavigationButton(b,caption);links.Add(key,b);Skin.Place(canvas,b,x,y,width,height);b.Click+=(_,_)=>{if(!destinations.TryGetValue(key,out Uri? uri))return;try{Process.Start(new ProcessStartInfo{FileName=uri.AbsoluteUri,UseShellExecute=true});}catch(Exception ex){RecordError(ex);detail.Text="Bağlantı açılamadı: "+ex.Message;}};}
  /// <summary>
@@ -217,7 +217,7 @@ async Task ConfigureGame(){
     // left at 2 MB/s is 75 s, shown as 2 minutes. Under 60 s shows as less than a minute, and 3600
     // s or more rounds up to hours.
     if(speed>0&&total>done){double seconds=(total-done)/speed;string remaining=seconds<60?"1 dk'dan az":seconds<3600?Math.Ceiling(seconds/60).ToString("0")+" dk":Math.Ceiling(seconds/3600).ToString("0")+" saat";detail.Text="Tahmini kalan süre: "+remaining+". İndirmeyi durdurup daha sonra devam edebilirsin.";}});};
- }catch(Exception ex){status.Text="Güncelleyici açılamadı.";ErrorDetails(ex);repair.IsEnabled=update.IsEnabled=false;}}
+ }catch(Exception ex){status.Text="Güncelleyici açılamadı.";ErrorDetails(ex);engine=null;repair.IsEnabled=update.IsEnabled=false;}}
  Uri Server(){string path=Paths.Safe(root,"CalveTia.config.xml");if(!File.Exists(path))throw new FileNotFoundException("CalveTia.config.xml eksik. Derleme veya yayın klasöründeki EXE ve config dosyasını birlikte oyun klasörüne kopyalayın.",path);
   // The config is parsed with DTDs prohibited, no resolver and at most 65536 characters. The root
   // must be updater, run_path and run_path_x64 each accept only the two listed names, and a
