@@ -58,7 +58,7 @@ namespace Metin2Config
                 string replacement;
                 // A key that appears on several lines is written once, at its first line, and its
                 // later lines are dropped.
-                if (changes.ContainsKey(key))
+                if (changes.Keys.Contains(key, StringComparer.OrdinalIgnoreCase))
                 {
                     if (remaining.TryGetValue(key, out replacement)) { output.Add(key + "\t\t" + replacement); remaining.Remove(key); }
                     continue;
