@@ -92,7 +92,7 @@ namespace CalveTia
             }
             if (args.Length == 1 && args[0] == "--launcher-version")
             {
-                Console.WriteLine("3.0.0.57");
+                Console.WriteLine(SelfUpdate.BuildVersion);
                 return;
             }
             // Failures in either self-update step are shown in a message box and end with exit

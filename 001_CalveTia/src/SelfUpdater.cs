@@ -554,7 +554,7 @@ namespace CalveTia
             Progress("Gardania Guard kontrol ediliyor…");
             Dictionary<bool, Entry> staged = new Dictionary<bool, Entry>();
             Entry signed32 = signedFiles == null ? null : signedFiles.SingleOrDefault(entry =>
-                entry.Name.Equals("gardania/gardaniaguard.dll", StringComparison.OrdinalIgnoreCase));
+                entry.Name.Equals(Paths.SignedGuard32, StringComparison.OrdinalIgnoreCase));
             if (signed32 != null) {
                 string staged32 = Paths.Safe(root, signed32.Name);
                 // The signed 32-bit copy replaces the provider's 32-bit file. With x86Only it is
