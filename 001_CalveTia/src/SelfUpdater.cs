@@ -236,7 +236,7 @@ namespace CalveTia
             // staging. The staged file stays open with FileShare.Read, so it cannot be rewritten
             // while copies are made.
             CheckFloor(root, release, key);
-            using (FileStream exclusive = File.Open(staged, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (File.Open(staged, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 release.VerifyFile(staged);
                 List<string> targets = Targets(root);
@@ -244,7 +244,7 @@ namespace CalveTia
                 // launcher still in use fails here with IOException before anything is replaced.
                 foreach (string target in targets)
                     if (File.Exists(target))
-                        using (FileStream existing = File.Open(target, FileMode.Open,
+                        using (File.Open(target, FileMode.Open,
                             FileAccess.Read, FileShare.None)) { }
 
                 string backup = Paths.Safe(root, ".dx9update/launcher_backups/" +
@@ -492,7 +492,7 @@ namespace CalveTia
             // 0x014C for 32-bit.
             uint offset = data.Length >= 0x40 ? BitConverter.ToUInt32(data, 0x3C) : 0;
             if (offset < 0x40 || offset > data.Length - 24 ||
-                data[0] != (byte)'M' || data[1] != (byte)'Z' ||
+                data[0] != 'M' || data[1] != 'Z' ||
                 BitConverter.ToUInt32(data, (int)offset) != 0x00004550 ||
                 BitConverter.ToUInt16(data, (int)offset + 4) != (is64 ? 0x8664 : 0x014C) ||
                 (BitConverter.ToUInt16(data, (int)offset + 22) & 0x2000) == 0)

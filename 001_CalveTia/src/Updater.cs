@@ -35,10 +35,10 @@ public static class TrustedKey {
 public static class GameTargets {
  public static readonly string[] Names = { "metin2client.exe", "metin2client.bin", "x64/metin2client.exe", "x64/metin2client.bin" };
  public static string GameRoot(string launcherDirectory) {
-  string launcher = Path.GetFullPath(launcherDirectory), direct = launcher; Paths.CheckLinks(launcher);
-  if (File.Exists(Paths.Safe(direct, "CalveTia.config.xml"))) return direct;
-  string child = Paths.Safe(direct, "sistem");
-  return File.Exists(Paths.Safe(child, "CalveTia.config.xml")) ? child : direct;
+  string launcher = Path.GetFullPath(launcherDirectory); Paths.CheckLinks(launcher);
+  if (File.Exists(Paths.Safe(launcher, "CalveTia.config.xml"))) return launcher;
+  string child = Paths.Safe(launcher, "sistem");
+  return File.Exists(Paths.Safe(child, "CalveTia.config.xml")) ? child : launcher;
  }
  public static IEnumerable<string> LockNames { get { return Names.Concat(new[] { "x64/gr2conv.exe", "config.exe" }); } }
  public static bool IsRuntime64(string name) {
