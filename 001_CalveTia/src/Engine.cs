@@ -69,7 +69,7 @@ public sealed class Engine
         idle.CancelAfter(ReadIdleTimeout);
         // Disposing the stream when the idle timer fires ends a read that is still pending; the
         // IOException or ObjectDisposedException it causes is caught below.
-        using var tempRegister = idle.Token.Register(() => stream.Dispose());
+        using var close = idle.Token.Register(() => stream.Dispose());
         try { return await stream.ReadAsync(buffer, 0, buffer.Length, idle.Token); }
         catch (Exception ex) when (idle.IsCancellationRequested &&
             (ex is IOException or OperationCanceledException or ObjectDisposedException)) {
@@ -271,10 +271,10 @@ public sealed class Engine
         // disk.
         bool use64 = preference == "x64" || (preference == "auto" && is64 &&
             (x64File != null || File.Exists(Paths.Safe(root, configured64))));
-        Entry? x86File = use64 ? x64File : catalog.Files.FirstOrDefault(e => GameTargets.Names.Take(2).Contains(
+        Entry? listedFile = use64 ? x64File : catalog.Files.FirstOrDefault(e => GameTargets.Names.Take(2).Contains(
             e.Name, StringComparer.OrdinalIgnoreCase));
         // A name listed in the catalog takes precedence over the configured one.
-        string name = (x86File?.Name ?? (use64 ? configured64 : configured)).ToLowerInvariant();
+        string name = (listedFile?.Name ?? (use64 ? configured64 : configured)).ToLowerInvariant();
         return Paths.Safe(root, name);
     }
 
@@ -287,14 +287,14 @@ public sealed class Engine
         bool fullCheck)
     {
         var changes = new List<Entry>();
-        var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var checkedDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int trackedChecks = 0;
         Action? progress = fullCheck ? null : () => Progress("Dosya içeriği doğrulanıyor · " + ++trackedChecks, 0);
         for (int i = 0; i < catalog.Files.Count; i++) {
             token.ThrowIfCancellationRequested();
             if (fullCheck) Progress("Dosyalar kontrol ediliyor · " + (i + 1) + "/" + catalog.Files.Count,
                 100.0 * (i + 1) / catalog.Files.Count);
-            if (!cache.Matches(catalog.Files[i], token, fullCheck, changed, progress))
+            if (!cache.Matches(catalog.Files[i], token, fullCheck, checkedDirectories, progress))
                 changes.Add(catalog.Files[i]);
         }
         return changes;
@@ -515,8 +515,8 @@ public sealed class Engine
         InvalidateVerificationCache();
         // Opening every target exclusively fails early if any file is in use, before any backup or
         // replacement.
-        foreach (string log in paths.Distinct(StringComparer.OrdinalIgnoreCase)) {
-            string file = Paths.Safe(root, log);
+        foreach (string name in paths.Distinct(StringComparer.OrdinalIgnoreCase)) {
+            string file = Paths.Safe(root, name);
             if (!File.Exists(file)) continue;
             using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         }
@@ -568,8 +568,8 @@ public sealed class Engine
                 if (!Verify(catalog)) throw new IOException("Kurulum sonrası doğrulama başarısız.");
             } else {
                 var changed = new HashSet<string>(changes.Select(e => e.Name), StringComparer.OrdinalIgnoreCase);
-                var unchecked_ = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var entry in catalog.Files) if (!cache.Matches(entry, CancellationToken.None, changed.Contains(entry.Name), unchecked_, null))
+                var checkedDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var entry in catalog.Files) if (!cache.Matches(entry, CancellationToken.None, changed.Contains(entry.Name), checkedDirectories, null))
                     throw new IOException("Kurulum sonrası doğrulama başarısız: " + entry.Name);
             }
             if (!catalog.PatchOnly) {

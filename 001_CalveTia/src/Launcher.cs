@@ -15,7 +15,7 @@ Uri? notesAddress; ScrollViewer updateView=null!,notesView=null!,helpView=null!;
  readonly Button update=new(){Content="Güncellemeyi kontrol et",Padding=new(20,12,20,12),Margin=new(0,0,12,0)},repair=new(){Content="Dosyaları Kontrol Et / Onar",ToolTip="Yayındaki dosyaların tamamını tarar; eksik veya bozuk dosyaları onarır."},play=new(){Content="Oyunu başlat",Padding=new(20,12,20,12),IsEnabled=false},cancel=new(){Content="İndirmeyi durdur",Padding=new(10),Margin=new(0,12,0,0),IsEnabled=false};
  int operation; DateTime lastTransfer; Engine? engine; GardaniaPatch? guardPatch; Catalog? catalog; HttpClient? http; CancellationTokenSource? cancellation; FileStream? lease; bool running, filesReady, closing; DateTime lastProgress;
  static Button Btn(Panel parent,string label,Action click){Button b=new(){Content=label,FontSize=14,Foreground=Brushes.Bisque,Background=Brushes.Transparent,BorderBrush=Brushes.DarkGoldenrod,BorderThickness=new(0),Margin=new(3),Padding=new(12,8,12,8),Cursor=System.Windows.Input.Cursors.Hand,VerticalAlignment=VerticalAlignment.Center};b.Click+=(_,_)=>click();parent.Children.Add(b);return b;}
- void BuildV7() {
+ void BuildWindow() {
   const double projectWidth=1020;
   // Size is clamped to the work area, and the minimum size never exceeds the chosen size.
   Width=Math.Min(projectWidth,SystemParameters.WorkArea.Width);Height=Math.Min(660,SystemParameters.WorkArea.Height);MinWidth=Math.Min(810,Width);MinHeight=Math.Min(530,Height);WindowStartupLocation=WindowStartupLocation.CenterScreen;
@@ -138,7 +138,7 @@ Uri? notesAddress; ScrollViewer updateView=null!,notesView=null!,helpView=null!;
  /// Only absolute http or https addresses of at most 2048 characters without user info are
  /// accepted. Anything else, including null, yields null.
  /// </summary>
- public static Uri? NotesAddress(string? text)=>text is null||text.Length>2048||!Uri.TryCreate(text,UriKind.Absolute,out var uri)||(uri.Scheme!=Uri.UriSchemeHttps&&uri.Scheme!=Uri.UriSchemeHttp)||uri.UserInfo!=""?null:uri;
+ public static Uri? WebAddress(string? text)=>text is null||text.Length>2048||!Uri.TryCreate(text,UriKind.Absolute,out var uri)||(uri.Scheme!=Uri.UriSchemeHttps&&uri.Scheme!=Uri.UriSchemeHttp)||uri.UserInfo!=""?null:uri;
  void SelectPage(LauncherPage page){SetPage(updateTab,updateView,page==LauncherPage.Update);SetPage(notesTab,notesView,page==LauncherPage.Notes);SetPage(helpTab,helpView,page==LauncherPage.Help);}
  static void SetPage(Button tab,ScrollViewer view,bool selected){view.Visibility=selected?Visibility.Visible:Visibility.Collapsed;tab.BorderThickness=new(0,0,0,selected?2:0);tab.Background=Brushes.Transparent;tab.FontWeight=selected?FontWeights.Bold:FontWeights.Normal;tab.BorderBrush=selected?Brushes.BurlyWood:Brushes.DimGray;tab.Foreground=selected?Brushes.Bisque:Skin.Gold;}
  /// <summary>
@@ -172,7 +172,7 @@ TextBox text=new(){Text=lastError==""?"Kayıtlı hata yok. Tam tarama için Dosy
  /// closed. The automatic check on load runs only if Initialize left the update button enabled,
  /// which it does not after a failure.
  /// </summary>
- public Launcher(bool startAutomatically){Title="Solrovia Güncelleyici";BuildV7();update.Click+=async(_,_)=>await Check();repair.Click+=async(_,_)=>await Check(true);cancel.Click+=(_,_)=>{cancellation?.Cancel();cancel.IsEnabled=false;status.Text="İşlem durduruluyor; indirilen bölüm korunuyor…";};play.Click+=async(_,_)=>await Play();Closing+=(_,e)=>{if(running){e.Cancel=true;closing=true;cancellation?.Cancel();cancel.IsEnabled=false;detail.Text=activePhase=="install"?"Kurulum güvenle tamamlanınca pencere kapanacak.":"İşlem durdurulunca pencere kapanacak.";}};Closed+=(_,_)=>{lease?.Dispose();http?.Dispose();cancellation?.Dispose();};if(startAutomatically)Loaded+=async(_,_)=>{Initialize();if(update.IsEnabled)await Check();};}
+ public Launcher(bool startAutomatically){Title="Solrovia Güncelleyici";BuildWindow();update.Click+=async(_,_)=>await Check();repair.Click+=async(_,_)=>await Check(true);cancel.Click+=(_,_)=>{cancellation?.Cancel();cancel.IsEnabled=false;status.Text="İşlem durduruluyor; indirilen bölüm korunuyor…";};play.Click+=async(_,_)=>await Play();Closing+=(_,e)=>{if(running){e.Cancel=true;closing=true;cancellation?.Cancel();cancel.IsEnabled=false;detail.Text=activePhase=="install"?"Kurulum güvenle tamamlanınca pencere kapanacak.":"İşlem durdurulunca pencere kapanacak.";}};Closed+=(_,_)=>{lease?.Dispose();http?.Dispose();cancellation?.Dispose();};if(startAutomatically)Loaded+=async(_,_)=>{Initialize();if(update.IsEnabled)await Check();};}
 async Task ConfigureGame(){
  // ConfigureGame shares running with Check and Play, so the settings tool cannot open during an
  // update or launch.
@@ -227,7 +227,7 @@ async Task ConfigureGame(){
  /// Links are rebuilt from scratch on each read. Each shortcut's key is also its attribute name,
  /// and a missing or rejected address disables the button and leaves it out of destinations.
  /// </summary>
- void ConfigureLinks(XElement config){notesAddress=NotesAddress((string?)config.Attribute("notes_url"));notesLink.Visibility=notesAddress is null?Visibility.Collapsed:Visibility.Visible;notesLink.ToolTip=notesAddress is null?"Programdaki güncelleme notlarını göster":"Tarayıcıda aç: "+notesAddress.Host;destinations.Clear();foreach(var pair in links){Uri? uri=NotesAddress((string?)config.Attribute(pair.Key));bool valid=uri is not null;pair.Value.IsEnabled=valid;pair.Value.ToolTip=valid?uri!.Host:"Bu bağlantının adresi ayarlanmamış.";if(valid)destinations[pair.Key]=uri!;}}
+ void ConfigureLinks(XElement config){notesAddress=WebAddress((string?)config.Attribute("notes_url"));notesLink.Visibility=notesAddress is null?Visibility.Collapsed:Visibility.Visible;notesLink.ToolTip=notesAddress is null?"Programdaki güncelleme notlarını göster":"Tarayıcıda aç: "+notesAddress.Host;destinations.Clear();foreach(var pair in links){Uri? uri=WebAddress((string?)config.Attribute(pair.Key));bool valid=uri is not null;pair.Value.IsEnabled=valid;pair.Value.ToolTip=valid?uri!.Host:"Bu bağlantının adresi ayarlanmamış.";if(valid)destinations[pair.Key]=uri!;}}
  /// <summary>
  /// Only one operation runs at a time, because running guards Check, Play and ConfigureGame alike.
  /// Incrementing operation makes every progress, phase and transfer report still queued from the

@@ -80,11 +80,11 @@ public sealed class Catalog {
   // 384-byte signature. 396 = 8 + 4 + 384 is the size with empty text. The 8 MiB cap bounds memory
   // before any parsing.
   if (envelope.Length < 396 || envelope.Length > 8 * 1024 * 1024 || Encoding.ASCII.GetString(envelope, 0, 8) != "DX9UPD1\n") throw new InvalidDataException("Güncelleme listesi geçersiz.");
-  int jsonLength = BitConverter.ToInt32(envelope, 8);
+  int textLength = BitConverter.ToInt32(envelope, 8);
   // The length must exactly fill the gap before the signature. For example, a 1000-byte envelope
   // must declare 1000 - 12 - 384 = 604.
-  if (jsonLength < 1 || jsonLength != envelope.Length - 12 - 384) throw new InvalidDataException("Güncelleme boyutu geçersiz.");
-  byte[] text = envelope.Skip(12).Take(jsonLength).ToArray(), sig = envelope.Skip(12 + jsonLength).ToArray();
+  if (textLength < 1 || textLength != envelope.Length - 12 - 384) throw new InvalidDataException("Güncelleme boyutu geçersiz.");
+  byte[] text = envelope.Skip(12).Take(textLength).ToArray(), sig = envelope.Skip(12 + textLength).ToArray();
   // Only the text is signed, not the magic or length. It is checked before any of it is decoded or
   // trusted.
   using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider { PersistKeyInCsp = false }) { rsa.ImportParameters(key); if (!rsa.VerifyData(text, CryptoConfig.MapNameToOID("SHA256"), sig)) throw new InvalidDataException("Güncellemenin imzası doğrulanamadı."); }
